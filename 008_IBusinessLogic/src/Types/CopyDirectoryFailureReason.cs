@@ -1,0 +1,11 @@
+namespace IBusinessLogic.Types {
+    /// <summary>
+    /// Only illegal characters are distinguished for folder copies; every other failure maps to
+    /// OTHER.
+    /// </summary>
+    public enum CopyDirectoryFailureReason {
+
+        ILLEGALCHARACTERS,
+        OTHER
+    }
+}
