@@ -187,7 +187,7 @@ namespace HedgeSettings
                 return m_OSVersion;
             }
         }
-        OSVersion m_OSVersion;
+        OSVersion m_OSVersion = OSVersion.UNKNOWN;
 
         public const string ICON_PATH = "pack://application:,,,/Resources/HedgeLogo.ico";
         public const string LOGO_PATH = "pack://application:,,,/Resources/HedgeLogo.png";
@@ -212,7 +212,7 @@ namespace HedgeSettings
             m_SpecificSettings.Add(new AutoDestinationEnabled());
             m_SpecificSettings.Add(new ProgressIndication());
             m_SpecificSettings.Add(new ALVARIO());
-            m_SpecificSettings.Add(new HedgeConnect());
+            m_SpecificSettings.Add(new Setting.HedgeConnect());
         }
 
         private static SettingProvider m_SettingProvider;
@@ -343,7 +343,7 @@ namespace HedgeSettings
                 var firtsRun = false;
                 // Only the key's presence is checked, not the stored value. Deleting the key is
                 // the only way to get true again.
-                if (!SpecificSettingBase.RegistryKeyExists())
+                if (!RegistryKeyExists())
                 {
                     SpecificSettingBase.m_Logger.Debug("Initial run of application, creating registry key");
                     this.SetRegistryKeyValue<bool>(true);

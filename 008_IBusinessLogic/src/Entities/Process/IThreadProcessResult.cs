@@ -1,0 +1,9 @@
+namespace IBusinessLogic.Entities.Process
+{
+    /// <summary>
+    /// What one processor thread reports for one item.
+    /// </summary>
+    public interface IThreadProcessResult
+    {
+    }
+}
