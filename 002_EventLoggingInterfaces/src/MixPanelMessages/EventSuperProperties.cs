@@ -108,13 +108,13 @@ namespace EventLogging.Interfaces.MixPanelMessages
         {
             switch (planType)
             {
-                case PlanTypeEnum.Trial:
+                case PlanTypeEnum.TRIAL:
                     return "Trial";
-                case PlanTypeEnum.Trial_Expired:
+                case PlanTypeEnum.TRIALEXPIRED:
                     return "Trial expired";
-                case PlanTypeEnum.Licensed:
+                case PlanTypeEnum.LICENSE:
                     return "Licensed";
-                case PlanTypeEnum.License_Expired:
+                case PlanTypeEnum.LICENSEEXPIRED:
                     return "License expired";
                 // Any value not listed, including ones added to the enum later, is reported as
                 // "unknown plan".
@@ -132,11 +132,11 @@ namespace EventLogging.Interfaces.MixPanelMessages
         {         
             switch (releaseType)
             {
-                case ReleaseTypeEnum.Alpha:
+                case ReleaseTypeEnum.ALPHA:
                     return "Alpha";
-                case ReleaseTypeEnum.Beta:
+                case ReleaseTypeEnum.BETA:
                     return "Beta";
-                case ReleaseTypeEnum.Release:
+                case ReleaseTypeEnum.RELEASE:
                     return "Release";
                 default:
                     return "unknown release type";

@@ -161,7 +161,7 @@ namespace ExecutionLogging.MHL
                     hash.Sha1Hash = processedFile.CopyHash;
                     break;
                 }
-                case HashTypeEnum.XX64:
+                case HashTypeEnum.XXH64:
                 {
                     hash.Xx64Hash = processedFile.CopyHash;
                     break;

@@ -266,11 +266,11 @@ namespace ExecutionLogging.TXT
         {
             string warningIndex = string.Empty;
             
-                foreach (ProcessedFile file in processedFiles.Where(file => file.FailureReason != null && file.FailureReason.Value == IBusinessLogic.Types.CopyFileFailureReason.SIPVerification))
+                foreach (ProcessedFile file in processedFiles.Where(file => file.FailureReason != null && file.FailureReason.Value == IBusinessLogic.Types.CopyFileFailureReason.VERIFICATIONFAILED))
                 {
                     warningIndex += string.Format("#{0}, ", file.Index);
                 }
-                foreach (ProcessedFile file in processedHiddenFiles.Where(file => file.FailureReason != null && file.FailureReason.Value == IBusinessLogic.Types.CopyFileFailureReason.SIPVerification))
+                foreach (ProcessedFile file in processedHiddenFiles.Where(file => file.FailureReason != null && file.FailureReason.Value == IBusinessLogic.Types.CopyFileFailureReason.VERIFICATIONFAILED))
                 {
                     warningIndex += string.Format("#{0}, ", file.Index);
                 }
@@ -290,11 +290,11 @@ namespace ExecutionLogging.TXT
         {
             string warningIndex = string.Empty;
             
-                foreach (ProcessedFile file in processedFiles.Where(file => file.FailureReason != null && file.FailureReason.Value != IBusinessLogic.Types.CopyFileFailureReason.SIPVerification))
+                foreach (ProcessedFile file in processedFiles.Where(file => file.FailureReason != null && file.FailureReason.Value != IBusinessLogic.Types.CopyFileFailureReason.VERIFICATIONFAILED))
                 {
                     warningIndex += string.Format("#{0}, ", file.Index);
                 }
-                foreach (ProcessedFile file in processedHiddenFiles.Where(file => file.FailureReason != null && file.FailureReason.Value != IBusinessLogic.Types.CopyFileFailureReason.SIPVerification))
+                foreach (ProcessedFile file in processedHiddenFiles.Where(file => file.FailureReason != null && file.FailureReason.Value != IBusinessLogic.Types.CopyFileFailureReason.VERIFICATIONFAILED))
                 {
                     warningIndex += string.Format("#{0}, ", file.Index);
                 }
