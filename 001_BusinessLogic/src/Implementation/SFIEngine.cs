@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BusinessLogic.Models;
 using IBusinessLogic;
 using IBusinessLogic.Entities.Drive;
 using IBusinessLogic.Entities.Job;
@@ -293,7 +292,7 @@ namespace BusinessLogic.Implementation
         protected override void CreateAndAddVerificationJob (ISubTransferJob transferJob)
         {
             // Only a finished copy gets a verification job; other statuses add nothing.
-            if (transferJob.Status == JobStatus.Finished)
+            if (transferJob.Status == JobStatus.SUCCEEDED)
             {
                 // ReSharper disable once PossibleNullReferenceException
                 ((IJob) m_ActivePlans.First(plan => plan.Jobs.Any(job => job.Identifier == transferJob.Identifier))

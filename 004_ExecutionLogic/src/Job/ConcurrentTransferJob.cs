@@ -134,7 +134,7 @@ namespace ExecutionLogic.Job
             CreationTime = DateTime.UtcNow;
             Identifiers = new Guid[destinations.Length];
             SubTransferJobs = new List<SubTransferJob>();
-            Status = JobStatus.Waiting;
+            Status = JobStatus.INDEXING;
 
             SourceDrive = source;
 
@@ -178,7 +178,7 @@ namespace ExecutionLogic.Job
 
         public void AddToThreadPool()
         {
-            Status = JobStatus.InQueue;
+            Status = JobStatus.ADDED_TO_THREADPOOL;
         }
 
         public void Cancel(int index)
@@ -201,7 +201,7 @@ namespace ExecutionLogic.Job
 
                 // Only an indexed job (Enumerated) or a queued job (InQueue) runs. A job cancelled
                 // during indexing is skipped.
-                if (Status == JobStatus.Enumerated || Status == JobStatus.InQueue)
+                if (Status == JobStatus.WAITING_TO_START || Status == JobStatus.ADDED_TO_THREADPOOL)
                 {
                     m_Logger.Debug(
                         $"Executing MultiTransfer({SubTransferJobs.Count}) from source '{SourceDrive.Path}' with {m_ProcessQueue.Count} processes");
@@ -317,8 +317,8 @@ namespace ExecutionLogic.Job
             // states that Execute accepts.
             if (m_IndexingTokenSource.IsCancellationRequested)
             {
-                if (Status != JobStatus.Completed)
-                    Status = JobStatus.Cancelled;
+                if (Status != JobStatus.SUCCEEDED)
+                    Status = JobStatus.CANCELED;
             }
             else
             {
@@ -334,8 +334,8 @@ namespace ExecutionLogic.Job
 
                 // InQueue is kept if AddToThreadPool ran during indexing, because Execute accepts
                 // either state.
-                if (Status != JobStatus.InQueue)
-                    Status = JobStatus.Enumerated;
+                if (Status != JobStatus.ADDED_TO_THREADPOOL)
+                    Status = JobStatus.WAITING_TO_START;
             }
 
             m_Indexing = false;
@@ -355,8 +355,8 @@ namespace ExecutionLogic.Job
         {
             // The first reported file moves a queued job to Copying; other states are left as they
             // are.
-            if (Status == JobStatus.InQueue)
-                Status = JobStatus.Copying;
+            if (Status == JobStatus.ADDED_TO_THREADPOOL)
+                Status = JobStatus.BUSY;
 
             CurrentFile = fileName;
 

@@ -87,7 +87,7 @@ namespace ExecutionLogic.Job
 
 			ProcessResults = new List<IProcessResult>();
 
-			Status = JobStatus.Created;
+			Status = JobStatus.WAITING_TO_START;
 
 			m_StopWatch = new Stopwatch();
 			m_TokenSource = new CancellationTokenSource();
@@ -106,16 +106,16 @@ namespace ExecutionLogic.Job
 		{
 			// A job that never ran only changes status; there is no token use or timing to stop
 			// yet.
-			if (Status == JobStatus.Created)
+			if (Status == JobStatus.WAITING_TO_START)
 			{
-				Status = JobStatus.CanceledBeforeExecution;
+				Status = JobStatus.CANCELED;
 			}
 
 			// Canceled is accepted again so a repeated cancel stops the stopwatch and token once
 			// more without raising an error.
-			if (Status == JobStatus.AddedToThreadPool || Status == JobStatus.Executing || Status == JobStatus.Canceled)
+			if (Status == JobStatus.ADDED_TO_THREADPOOL || Status == JobStatus.BUSY || Status == JobStatus.CANCELED)
 			{
-				Status = JobStatus.Canceled;
+				Status = JobStatus.CANCELED;
 				StartStopDurationMeasurement(false);
 				m_TokenSource.Cancel();
 			}
@@ -123,7 +123,7 @@ namespace ExecutionLogic.Job
 
 		public void AddToThreadPool()
 		{
-			Status = JobStatus.AddedToThreadPool;
+			Status = JobStatus.ADDED_TO_THREADPOOL;
 		}
 
 		/// <summary>
@@ -137,11 +137,11 @@ namespace ExecutionLogic.Job
 			// queue at the same time.
 			lock (m_Lock)
 			{
-				if (Status != JobStatus.Executing)
+				if (Status != JobStatus.BUSY)
 				{
 					m_Logger.Debug($"Executing Repair {Identifier} with {m_ProcessQueue.Count} process");
 
-					Status = JobStatus.Executing;
+					Status = JobStatus.BUSY;
 					StartStopDurationMeasurement(true);
 					InvokeExecutionEvent();
 
@@ -162,7 +162,7 @@ namespace ExecutionLogic.Job
 		/// </summary>
 		public void Pauze()
 		{
-			Status = JobStatus.Paused;
+			Status = JobStatus.PAUSED;
 			StartStopDurationMeasurement(false);
 			m_TokenSource.Cancel();
 			InvokeExecutionEvent();
@@ -199,9 +199,9 @@ namespace ExecutionLogic.Job
 			{
 				// A pause also cancels the token, so a paused job must not be finished here; it
 				// stays Paused and Execute can resume it later.
-				if (Status != JobStatus.Paused)
+				if (Status != JobStatus.PAUSED)
 				{
-					FinishrepairJob(JobStatus.CanceledBeforeExecution);
+					FinishrepairJob(JobStatus.CANCELED);
 					m_Logger.Debug($"Canceled executing Repair {Identifier} after {m_StopWatch.Elapsed.ToFormattedString()}, Status is {Status} (total size was {m_TotalBytesToProcess.FormatAsExplorerFileSize()})");
 				}
 			}
@@ -209,13 +209,13 @@ namespace ExecutionLogic.Job
 			{
 				if (m_ProcessQueue.Count() == 0)
 				{
-					FinishrepairJob(JobStatus.FinishedWithFailure);
+					FinishrepairJob(JobStatus.FAILED);
 					m_Logger.Debug($"Finished executing Repair {Identifier} in {m_StopWatch.Elapsed.ToFormattedString()}, Status is {Status} (no source to repair from found)");
 					return;
 				}
 				else
 				{
-					FinishrepairJob(JobStatus.FinishedSuccessfully);
+					FinishrepairJob(JobStatus.SUCCEEDED);
 					m_Logger.Debug($"Finished executing Repair {Identifier} in {m_StopWatch.Elapsed.ToFormattedString()}, Status is {Status} (total size was {m_TotalBytesToProcess.FormatAsExplorerFileSize()})");
 				}
 			}
@@ -296,7 +296,7 @@ namespace ExecutionLogic.Job
 					}
 					if (!anyFilesToRepairFrom)
 					{
-						var result = new RepairResultFailure(RepairFailureReason.NoSourceFound, "");
+						var result = new RepairResultFailure(RepairFailureReason.NOSOURCEAVAILABLE, "");
 						ProcessResults.Add(result);
 						AddResultToVerificationAndRepairInformation(result);
 					}

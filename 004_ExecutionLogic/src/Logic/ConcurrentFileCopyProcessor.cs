@@ -383,7 +383,7 @@ namespace ExecutionLogic.Logic
 				int errorNumber;
 				CopyFileFailureReason failureReason = CopyLogic.GetFailureReasonByException(exception, true, out detailedFailureData, out errorNumber);
 				// Only these two reasons stop the whole queue; other errors fail just this file.
-				m_FatalException = failureReason == CopyFileFailureReason.TooMuchParallelExecution || failureReason == CopyFileFailureReason.IOCancelled;
+				m_FatalException = failureReason == CopyFileFailureReason.TooMuchParallelExecution || failureReason == CopyFileFailureReason.CANCELED;
 
 				// An empty, failed block tells consumers to drop this file and not wait for more
 				// data.

@@ -260,7 +260,7 @@ namespace ExecutionLogic.Logic
 
                 // Only a destination-path failure stops the whole run; other read errors fail just
                 // this file and the loop goes on.
-                m_FatalExceptionOrCanceled = failureReason == CopyFileFailureReason.DestinationPathFailure;
+                m_FatalExceptionOrCanceled = failureReason == CopyFileFailureReason.DEVICENOTREADY;
 
                 lock (m_ReadBlockSynchronization)
                 {

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using Utilities.FileSystem;
 using LongPath;
-using IBusinessLogic.Entities.EventLogging;
 
 namespace ExecutionLogic.Logic
 {
@@ -326,7 +325,7 @@ namespace ExecutionLogic.Logic
                 CopyFileFailureReason failureReason = CopyLogic.GetFailureReasonByException(ex, false, out messageShort, out errorCode);
 
                 // Only these reasons stop the worker. Other errors fail just this file.
-                m_FatalExceptionOrCanceled = failureReason == CopyFileFailureReason.SecurityProblem ||
+                m_FatalExceptionOrCanceled = failureReason == CopyFileFailureReason.PERMISSIONDENIED ||
                     failureReason == CopyFileFailureReason.InsufficientIOError || failureReason == CopyFileFailureReason.DiskFull;
                 lock (m_ReadBlockSynchronization)
                 {

@@ -577,7 +577,7 @@ namespace ExecutionLogic.Process
                                                                                             fileProcessStarted.Hidden,
                                                                                             fileProcessStarted.LastWriteTime,
                                                                                             fileProcessStarted.Extension,
-                                                                                            CopyFileFailureReason.Error,
+                                                                                            CopyFileFailureReason.OTHER,
                                                                                             fileCopyParameters.HashType,
                                                                                             false,
                                                                                             $"Bytes read and written not equal",
@@ -616,7 +616,7 @@ namespace ExecutionLogic.Process
                                                                                                     fileProcessStarted.Hidden,
                                                                                                     fileProcessStarted.LastWriteTime,
                                                                                                     fileProcessStarted.Extension,
-                                                                                                    CopyFileFailureReason.Error,
+                                                                                                    CopyFileFailureReason.OTHER,
                                                                                                     fileCopyParameters.HashType,
                                                                                                     false,
                                                                                                     $"Source hash and Copy hash not equal",
@@ -635,7 +635,7 @@ namespace ExecutionLogic.Process
                                                                                                 fileProcessStarted.Hidden,
                                                                                                 fileProcessStarted.LastWriteTime,
                                                                                                 fileProcessStarted.Extension,
-                                                                                                CopyFileFailureReason.Error,
+                                                                                                CopyFileFailureReason.OTHER,
                                                                                                 fileCopyParameters.HashType,
                                                                                                 true,
                                                                                                 (processWithResults[1] as HashProcessFailure).Message,
@@ -649,7 +649,7 @@ namespace ExecutionLogic.Process
                                                                                                 fileProcessStarted.Hidden,
                                                                                                 fileProcessStarted.LastWriteTime,
                                                                                                 fileProcessStarted.Extension,
-                                                                                                CopyFileFailureReason.Error,
+                                                                                                CopyFileFailureReason.OTHER,
                                                                                                 fileCopyParameters.HashType,
                                                                                                 false,
                                                                                                 (processWithResults[index + 1] as HashProcessFailure).Message,
@@ -694,7 +694,7 @@ namespace ExecutionLogic.Process
                                 var folderFailure = processWithResults[index] as FolderProcessFailure;
                                 processResults[resultIndex] = new CopyDirectoryResultFailure(folderStarted.Target,
                                                                                              folderFailure.Target,
-                                                                                             CopyDirectoryFailureReason.Error,
+                                                                                             CopyDirectoryFailureReason.OTHER,
                                                                                              folderFailure.Exception.Message,
                                                                                              folderFailure.Exception.HResult);
                             }
@@ -747,7 +747,7 @@ namespace ExecutionLogic.Process
 
             if (exceptionTree == null)
             {
-                return CopyFileFailureReason.InternalError;
+                return CopyFileFailureReason.OTHER;
             }
 
             // Only the innermost exception is classified, so wrappers such as AggregateException
@@ -763,14 +763,14 @@ namespace ExecutionLogic.Process
             {
                 message = foundException.Message;
                 errorNumber = foundException.HResult;
-                return CopyFileFailureReason.Aborted;
+                return CopyFileFailureReason.CANCELED;
             }
 
             // An ArgumentException leaves errorNumber at -1.
             if (foundException is ArgumentException)
             {
                 message = foundException.Message;
-                return CopyFileFailureReason.PathProhibited;
+                return CopyFileFailureReason.ILLEGALCHARACTERS;
             }
 
             // FileNotFoundException derives from IOException, so it has to be tested before the
@@ -781,10 +781,10 @@ namespace ExecutionLogic.Process
                 errorNumber = foundException.HResult;
                 if (onSource)
                 {
-                    return CopyFileFailureReason.NotFound;
+                    return CopyFileFailureReason.FILENOTFOUND;
                 }
 
-                return CopyFileFailureReason.TargetMissing;
+                return CopyFileFailureReason.DEVICENOTREADY;
             }
 
             if (foundException is IOException)
@@ -807,15 +807,15 @@ namespace ExecutionLogic.Process
                 {
                     if (onSource)
                     {
-                        return CopyFileFailureReason.NotFound;
+                        return CopyFileFailureReason.FILENOTFOUND;
                     }
 
-                    return CopyFileFailureReason.TargetMissing;
+                    return CopyFileFailureReason.DEVICENOTREADY;
                 }
 
                 if (nativeOSerrorCode == 1392)
                 {
-                    return CopyFileFailureReason.LinkError;
+                    return CopyFileFailureReason.CORRUPTED;
                 }
 
                 // Codes in this list are all reported as TargetMissing, whichever side failed.
@@ -823,10 +823,10 @@ namespace ExecutionLogic.Process
 
                 if (driveErrorCodes.Contains(nativeOSerrorCode))
                 {
-                    return CopyFileFailureReason.TargetMissing;
+                    return CopyFileFailureReason.DEVICENOTREADY;
                 }
 
-                return CopyFileFailureReason.IOError;
+                return CopyFileFailureReason.IOERROR;
             }
 
             // Exceptions that are not I/O exceptions keep their full HResult rather than a masked
@@ -834,7 +834,7 @@ namespace ExecutionLogic.Process
             message = foundException.Message;
             errorNumber = foundException.HResult;
 
-            return CopyFileFailureReason.InternalError;
+            return CopyFileFailureReason.OTHER;
         }
         #endregion Private Methods
     }

@@ -134,7 +134,7 @@ namespace ExecutionLogic.Process
                     HashRead = @"0000000000000000000000000000000000000000";
                     HashWrite = @"0000000000000000000000000000000000000000";
                     break;
-                case HashTypeEnum.xxHash:
+                case HashTypeEnum.XXH64:
                     HashRead = @"0000000000000000";
                     HashWrite = @"0000000000000000";
                     break;

@@ -13,7 +13,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
-using Utilities.Dialogs;
 using Utilities.FileSystem;
 
 namespace ExecutionLogic.Process
@@ -31,13 +30,13 @@ namespace ExecutionLogic.Process
         {
             switch (hashType)
             {
-                case HashTypeEnum.None:
+                case HashTypeEnum.UNKNOWN:
                     throw new Exception();
                 case HashTypeEnum.MD5:
                     return MD5.Create();
                 case HashTypeEnum.SHA1:
                     return SHA1.Create();
-                case HashTypeEnum.xxHash:
+                case HashTypeEnum.XXH64:
                     return xxHash.XXHash64.Create();
                 default:
                     return MD5.Create();
@@ -85,7 +84,7 @@ namespace ExecutionLogic.Process
                             BytesProcessed = fileProcessResult.BytesProcessed
                         };
                     else
-                        res = new VerificationResultFailure(VerificationFailureReason.FileFailure, fileProcessResult.Message)
+                        res = new VerificationResultFailure(VerificationFailureReason.VERIFICATIONFAILED, fileProcessResult.Message)
                         {
                             Source = fileProcessResult.Target,
                             Extension = fileProcessResult.Extension,
@@ -104,7 +103,7 @@ namespace ExecutionLogic.Process
                     {
                         var hasFailure = processWithResults[1] as HashProcessFailure;
 
-                        res = new VerificationResultFailure(VerificationFailureReason.FileFailure, hasFailure.Message)
+                        res = new VerificationResultFailure(VerificationFailureReason.VERIFICATIONFAILED, hasFailure.Message)
                         {
                             Source = fileResult.Target,
                             Extension = fileResult.Extension,
@@ -133,7 +132,7 @@ namespace ExecutionLogic.Process
             message = string.Empty;
 
             if (exceptionTree == null)
-                return VerificationFailureReason.Unknown;
+                return VerificationFailureReason.OTHER;
 
             Exception current = exceptionTree;
 
@@ -143,12 +142,12 @@ namespace ExecutionLogic.Process
             if (current is OperationCanceledException)
             {
                 message = current.Message;
-                return VerificationFailureReason.Cancelled;
+                return VerificationFailureReason.CANCELED;
             }
             else if (current is System.IO.FileNotFoundException)
             {
                 message = current.Message;
-                return VerificationFailureReason.SourceFileNotFound;
+                return VerificationFailureReason.FILENOTFOUND;
             }
             else if (current is System.IO.IOException)
             {
@@ -161,21 +160,21 @@ namespace ExecutionLogic.Process
                 // Order matters: 2 is tested with a message check before the catch-all list, which
                 // also contains 2.
                 if (hResult == 32)
-                    return VerificationFailureReason.IoSharingViolation;
+                    return VerificationFailureReason.PERMISSIONDENIED;
                 else if (hResult == 2 && current.Message.StartsWith("Could not find file"))
-                    return VerificationFailureReason.SourceFileNotFound;
+                    return VerificationFailureReason.FILENOTFOUND;
                 // error code 1392 - The file or directory is corrupted and unreadable.
                 else if (hResult == 1392)
-                    return VerificationFailureReason.FileDataIsCorrupted;
+                    return VerificationFailureReason.CORRUPTED;
                 else if (new long[] { 2, 3, 21, 34, 1006, 53, 64, 55, 1117 }.Contains(hResult))
-                    return VerificationFailureReason.DestinationPathFailure;
+                    return VerificationFailureReason.DEVICENOTREADY;
                 else
-                    return VerificationFailureReason.IoException;
+                    return VerificationFailureReason.IOERROR;
             }
             else
             {
                 message = current.Message;
-                return VerificationFailureReason.Unknown;
+                return VerificationFailureReason.OTHER;
             }
         }
 

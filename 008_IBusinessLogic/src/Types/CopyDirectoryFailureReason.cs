@@ -6,6 +6,7 @@ namespace IBusinessLogic.Types {
     public enum CopyDirectoryFailureReason {
 
         ILLEGALCHARACTERS,
-        OTHER
+        OTHER,
+        NotFound
     }
 }

@@ -14,6 +14,10 @@ namespace IBusinessLogic.Types {
         IOERROR,
         CORRUPTED,
         ILLEGALCHARACTERS,
-        OTHER
+        OTHER,
+        InUse,
+        InsufficientIOError,
+        DiskFull,
+        TooMuchParallelExecution
     }
 }
