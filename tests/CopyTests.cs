@@ -120,5 +120,42 @@ namespace Tests
                 hashing.SetValue(HedgeSettings.Interfaces.HashTypeEnum.XXH64, "HashType");
             }
         }
+
+        [Fact]
+        public void CancellingOneDestinationLetsTheOthersFinish()
+        {
+            var big = new byte[32 * 1024 * 1024];
+            for (int i = 0; i < 4; i++)
+                File.WriteAllBytes(Path.Combine(m_Source, "big" + i + ".mov"), big);
+            var source = new SourceDrive(FolderDrive(m_Source));
+            var tree = new[] { Tuple.Create(source, new[] { new DestinationDrive(FolderDrive(m_Temp.Sub("DST1"))), new DestinationDrive(FolderDrive(m_Temp.Sub("DST2"))) }) }.ToList();
+            var jobs = new ExecutionLogic.Plan.Plan(tree, WorkFlowProvider.GetDefaultWorkFlows()).Jobs.Cast<SubTransferJob>().ToArray();
+
+            Start(jobs);
+            WaitUntil(() => jobs[0].Parent.CurrentBytesProcessed > 0);
+            jobs[0].Cancel();
+            WaitUntil(() => jobs.All(job => IsFinal(job.Status)));
+
+            Assert.Equal(JobStatus.CANCELED, jobs[0].Status);
+            Assert.Equal(JobStatus.SUCCEEDED, jobs[1].Status);
+            Assert.Equal(big, File.ReadAllBytes(Path.Combine(m_Temp.Path, "DST2", "CARD", "big3.mov")));
+        }
+
+        [Theory]
+        [InlineData(StubJobBehaviour.HappyFlow, JobStatus.SUCCEEDED)]
+        [InlineData(StubJobBehaviour.CopyVerificationFailed, JobStatus.COMPLETED_WITH_WARNINGS)]
+        [InlineData(StubJobBehaviour.CopyOtherFailed, JobStatus.FAILED)]
+        public void StubPlanSimulatesEachOutcomeWithoutTouchingFiles(StubJobBehaviour behaviour, JobStatus expected)
+        {
+            var destination = m_Temp.Sub("DST");
+            var pairs = new[] { Tuple.Create(new SourceDrive(FolderDrive(m_Source)), new DestinationDrive(FolderDrive(destination))) }.ToList();
+            var plan = new ExecutionLogic.Plan.StubPlan(behaviour, pairs, WorkFlowProvider.GetDefaultWorkFlows());
+
+            RunToEnd(plan.Jobs.ToArray());
+
+            Assert.Equal(expected, plan.Jobs.Single().Status);
+            Assert.Empty(Directory.GetFileSystemEntries(destination));
+            Assert.Throws<NotSupportedException>(() => plan.CreateVerificationJob(null));
+        }
     }
 }

@@ -174,7 +174,9 @@ namespace ExecutionLogic.Job
 			m_ResultQueue.ItemEnqueued += ResultQueue_ItemEnqueued;
 
 			// The queue is empty when no connected drive held the file; no processor is started
-			// then and the job ends as FinishedWithFailure below.
+			// then and the job ends as FinishedWithFailure below. The processor empties the queue,
+			// so whether it held a source is taken before it runs.
+			bool sourceFound = m_ProcessQueue.Count() > 0;
 			if (m_ProcessQueue.Count() > 0)
 			{
 				IProgress<string> progressFilename = new Progress<string>();
@@ -207,7 +209,7 @@ namespace ExecutionLogic.Job
 			}
 			else
 			{
-				if (m_ProcessQueue.Count() == 0)
+				if (!sourceFound)
 				{
 					FinishrepairJob(JobStatus.FAILED);
 					m_Logger.Debug($"Finished executing Repair {Identifier} in {m_StopWatch.Elapsed.ToFormattedString()}, Status is {Status} (no source to repair from found)");

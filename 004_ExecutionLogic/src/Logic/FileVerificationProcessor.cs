@@ -145,8 +145,10 @@ namespace ExecutionLogic.Logic
             }
 
             // One final handover publishes the last file's results and leaves Process null, which
-            // sets FinishedProcessing so the consumer can exit.
-            SynchronizeProcessOnThreads();
+            // sets FinishedProcessing so the consumer can exit. When the loop's last handover
+            // already did so, the consumer may have left, and waiting for it again would hang.
+            if (!m_ProcessSynchronization.FinishedProcessing)
+                SynchronizeProcessOnThreads();
         }
 
         private void SynchronizeProcessOnThreads()
