@@ -11,19 +11,13 @@ using static Tests.JobRunner;
 
 namespace Tests
 {
-    public class CopyTests : IDisposable
+    public class CopyTests : ProjectTest
     {
-        private readonly RegistrySnapshot m_Registry = new RegistrySnapshot();
-        private readonly TransferLogsSnapshot m_Logs = new TransferLogsSnapshot();
-        private readonly TempFolder m_Temp = new TempFolder();
         private readonly string m_Source;
-        private readonly string m_EventsFile;
 
         public CopyTests()
         {
             HedgeSettings.SettingProvider.Instance.GetSetting("LogEnabled").SetValue(true);
-            m_EventsFile = Path.Combine(m_Temp.Path, "events.jsonl");
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", m_EventsFile);
             m_Source = m_Temp.Sub("CARD");
             File.WriteAllBytes(Path.Combine(m_Temp.Sub("CARD", "CLIP", "DAY1"), "A001.mov"), Enumerable.Range(0, 3 * 1024 * 1024 + 17).Select(i => (byte)(i * 7)).ToArray());
             File.WriteAllText(Path.Combine(m_Source, "empty.txt"), "");
@@ -31,14 +25,6 @@ namespace Tests
             File.WriteAllText(Path.Combine(m_Source, "abc.txt"), "abc");
             File.WriteAllText(Path.Combine(m_Source, "Thumbs.db"), "blacklisted");
             File.WriteAllText(Path.Combine(m_Temp.Sub("CARD", "$RECYCLE.BIN"), "old.mov"), "blacklisted");
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", null);
-            m_Temp.Dispose();
-            m_Logs.Dispose();
-            m_Registry.Dispose();
         }
 
         private SubTransferJob[] Copy(params string[] destinations)
@@ -79,7 +65,7 @@ namespace Tests
                 Assert.Single(Directory.GetFiles(Path.Combine(job.DestinationDrive.Path, "Transfer Logs")));
                 Assert.Single(Directory.GetFiles(copyRoot, "*.mhl"));
             }
-            Assert.Equal(2, File.ReadAllLines(m_EventsFile).Count(l => l.Contains("\"File Copy Operation completed\"")));
+            Assert.Equal(2, EventLines("File Copy Operation completed").Length);
         }
 
         [Fact]

@@ -14,26 +14,12 @@ using static Tests.JobRunner;
 
 namespace Tests
 {
-    public class EngineTests : IDisposable
+    public class EngineTests : ProjectTest
     {
-        private readonly RegistrySnapshot m_Registry = new RegistrySnapshot();
-        private readonly TransferLogsSnapshot m_Logs = new TransferLogsSnapshot();
-        private readonly TempFolder m_Temp = new TempFolder();
-        private readonly string m_EventsFile;
-
-        public EngineTests()
+        public override void Dispose()
         {
-            m_EventsFile = Path.Combine(m_Temp.Path, "events.jsonl");
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", m_EventsFile);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", null);
             SFIEngineProvider.Instance.SetLiveImplementation();
-            m_Temp.Dispose();
-            m_Logs.Dispose();
-            m_Registry.Dispose();
+            base.Dispose();
         }
 
         private static ISFIEngine LiveEngine()
@@ -41,8 +27,6 @@ namespace Tests
             SFIEngineProvider.Instance.SetLiveImplementation();
             return SFIEngineProvider.Instance.SFIEngineInterface;
         }
-
-        private string[] Events(string name) => File.Exists(m_EventsFile) ? File.ReadAllLines(m_EventsFile).Where(l => l.Contains($"\"event\":\"{name}\"")).ToArray() : new string[0];
 
         private static Drive Listed(IEnumerable<Drive> list, string root) => list.SingleOrDefault(d => d.DriveLetter == root);
 
@@ -70,11 +54,11 @@ namespace Tests
                 if (((IJob)sender).Status == JobStatus.SUCCEEDED)
                     File.WriteAllText(corrupted, "LATE");
             };
-            WaitUntil(() => Events("Destination Verify and Repair").Length == 2);
+            WaitUntil(() => EventLines("Destination Verify and Repair").Length == 2);
 
             Assert.All(engine.Transfers, t => Assert.Equal(JobStatus.SUCCEEDED, t.Status));
             Assert.Equal("late", File.ReadAllText(corrupted));
-            Assert.Single(Events("Destination Verify and Repair"), e => e.Contains("\"6 - Amount of Repaired Files\":1"));
+            Assert.Single(EventLines("Destination Verify and Repair"), e => e.Contains("\"6 - Amount of Repaired Files\":1"));
         }
 
         [Fact]

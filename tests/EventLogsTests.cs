@@ -9,26 +9,9 @@ using Xunit;
 
 namespace Tests
 {
-    public class EventLogsTests : IDisposable
+    public class EventLogsTests : ProjectTest
     {
-        private readonly RegistrySnapshot m_Snapshot = new RegistrySnapshot();
-        private readonly TempFolder m_Temp = new TempFolder();
-        private readonly string m_EventsFile;
-
-        public EventLogsTests()
-        {
-            m_EventsFile = Path.Combine(m_Temp.Path, "events.jsonl");
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", m_EventsFile);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", null);
-            m_Temp.Dispose();
-            m_Snapshot.Dispose();
-        }
-
-        private JObject[] Events() => File.Exists(m_EventsFile) ? File.ReadAllLines(m_EventsFile).Select(JObject.Parse).ToArray() : new JObject[0];
+        private JObject[] Events() => EventLines().Select(JObject.Parse).ToArray();
 
         private FileCopyInformation CopyInformation(string state)
         {

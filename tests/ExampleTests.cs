@@ -5,11 +5,8 @@ using Xunit;
 
 namespace Tests
 {
-    public class ExampleTests : IDisposable
+    public class ExampleTests : ProjectTest
     {
-        private readonly RegistrySnapshot m_Registry = new RegistrySnapshot();
-        private readonly TransferLogsSnapshot m_Logs = new TransferLogsSnapshot();
-        private readonly TempFolder m_Temp = new TempFolder();
         private readonly TextWriter m_Out = Console.Out;
         private readonly TextWriter m_Error = Console.Error;
         private readonly TextReader m_In = Console.In;
@@ -23,14 +20,12 @@ namespace Tests
             SFIEngineProvider.Instance.SetLiveImplementation();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Console.SetOut(m_Out);
             Console.SetError(m_Error);
             Console.SetIn(m_In);
-            m_Temp.Dispose();
-            m_Logs.Dispose();
-            m_Registry.Dispose();
+            base.Dispose();
         }
 
         [Fact]

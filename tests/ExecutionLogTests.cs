@@ -8,10 +8,8 @@ using Xunit;
 
 namespace Tests
 {
-    public class ExecutionLogTests : IDisposable
+    public class ExecutionLogTests : ProjectTest
     {
-        private readonly RegistrySnapshot m_Snapshot = new RegistrySnapshot();
-        private readonly TempFolder m_Temp = new TempFolder();
         private readonly string m_Source;
         private readonly string m_Destination;
 
@@ -20,12 +18,6 @@ namespace Tests
             m_Source = m_Temp.Sub("CARD");
             m_Destination = m_Temp.Sub("DST");
             HedgeSettings.SettingProvider.Instance.GetSetting("LogEnabled").SetValue(true);
-        }
-
-        public void Dispose()
-        {
-            m_Temp.Dispose();
-            m_Snapshot.Dispose();
         }
 
         private string Src(string name) => Path.Combine(m_Source, name);

@@ -50,20 +50,4 @@ namespace Tests
             WaitUntil(() => jobs.All(job => IsFinal(job.Status)));
         }
     }
-
-    /// <summary>
-    /// Deletes the text reports written into the user's transfer log folder while a test ran.
-    /// </summary>
-    public class TransferLogsSnapshot : IDisposable
-    {
-        private readonly string[] m_Before = Files();
-
-        private static string[] Files() => Directory.Exists(ExecutionLogging.ExecutionLog.TransferLogFolder) ? Directory.GetFiles(ExecutionLogging.ExecutionLog.TransferLogFolder) : new string[0];
-
-        public void Dispose()
-        {
-            foreach (var file in Files().Except(m_Before))
-                File.Delete(file);
-        }
-    }
 }

@@ -15,12 +15,8 @@ using static Tests.JobRunner;
 
 namespace Tests
 {
-    public class VerifyRepairTests : IDisposable
+    public class VerifyRepairTests : ProjectTest
     {
-        private readonly RegistrySnapshot m_Registry = new RegistrySnapshot();
-        private readonly TransferLogsSnapshot m_Logs = new TransferLogsSnapshot();
-        private readonly TempFolder m_Temp = new TempFolder();
-        private readonly string m_EventsFile;
         private readonly string m_Source;
         private readonly ExecutionLogic.Plan.Plan m_Plan;
         private readonly SubTransferJob[] m_Copies;
@@ -29,8 +25,6 @@ namespace Tests
 
         public VerifyRepairTests()
         {
-            m_EventsFile = Path.Combine(m_Temp.Path, "events.jsonl");
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", m_EventsFile);
             m_Source = m_Temp.Sub("CARD");
             foreach (var name in new[] { "a.mov", "b.mov", "c.mov" })
                 File.WriteAllText(Path.Combine(m_Source, name), "content of " + name);
@@ -43,14 +37,6 @@ namespace Tests
             m_Plan = new ExecutionLogic.Plan.Plan(tree, WorkFlowProvider.GetDefaultWorkFlows());
             m_Copies = m_Plan.Jobs.Cast<SubTransferJob>().ToArray();
             RunToEnd(m_Copies);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", null);
-            m_Temp.Dispose();
-            m_Logs.Dispose();
-            m_Registry.Dispose();
         }
 
         private string Copied(int destination, string name) => Path.Combine(m_Temp.Path, "DST" + destination, "CARD", name);
@@ -75,7 +61,7 @@ namespace Tests
             return repair;
         }
 
-        private string[] RepairEvents() => File.ReadAllLines(m_EventsFile).Where(l => l.Contains("\"Destination Verify and Repair\"")).ToArray();
+        private string[] RepairEvents() => EventLines("Destination Verify and Repair");
 
         [Fact]
         public void VerifiesEveryCopiedFile()
