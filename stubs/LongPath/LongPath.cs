@@ -81,12 +81,5 @@ namespace LongPath
         public string Name { get { return m_Info.Name; } }
         public DirectoryInfo Parent { get { return m_Info.Parent == null ? null : new DirectoryInfo(m_Info.Parent.FullName); } }
         public DirectoryInfo Root { get { return new DirectoryInfo(m_Info.Root.FullName); } }
-        public IO.FileAttributes Attributes { get { return m_Info.Attributes; } }
-        public DateTime CreationTime { get { return m_Info.CreationTime; } }
-        public DateTime CreationTimeUtc { get { return m_Info.CreationTimeUtc; } }
-        public DateTime LastAccessTime { get { return m_Info.LastAccessTime; } }
-        public DateTime LastAccessTimeUtc { get { return m_Info.LastAccessTimeUtc; } }
-        public DateTime LastWriteTime { get { return m_Info.LastWriteTime; } }
-        public DateTime LastWriteTimeUtc { get { return m_Info.LastWriteTimeUtc; } }
     }
 }

@@ -31,7 +31,7 @@ namespace System.Management
     public class PropertyData
     {
         public string Name { get; private set; }
-        public object Value { get; set; }
+        public object Value { get; private set; }
 
         public PropertyData(string name, object value)
         {

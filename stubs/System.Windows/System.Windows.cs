@@ -6,7 +6,7 @@ namespace System.Windows
 {
     public class Application : DispatcherObject
     {
-        public static Application Current { get; private set; }
+        public static Application Current { get; }
     }
 
     public static class SystemParameters

@@ -35,9 +35,7 @@ namespace IBusinessLogic.Entities.Drive
             DriveLetter = driveLetter;
             m_VolumeLabel = volumeLabel;
             StorageType = type;
-            TotalSize = totalSize;
             m_BytesAvailable = totalFreeSpace;
-            IsNew = isNew;
             HedgeEnabled = ReadHedgeEnabled();
             Vendor = HedgeEnabled != null ? DriveVendor.HedgeEnabled : DriveVendor.Unknown;
             HedgeEnabled = HedgeEnabled ?? new HedgeEnabledInfo();
@@ -46,8 +44,6 @@ namespace IBusinessLogic.Entities.Drive
         public Guid Identifier { get; private set; }
         public string DriveLetter { get; private set; }
         public DriveType StorageType { get; private set; }
-        public long TotalSize { get; private set; }
-        public bool IsNew { get; private set; }
         public DriveVendor Vendor { get; private set; }
         public HedgeEnabledInfo HedgeEnabled { get; private set; }
         public DriveCollectionType DriveCollectionType => DriveCollectionType.Drive;
