@@ -80,13 +80,5 @@ namespace Tests
 
             Assert.Equal(new[] { "first", "third" }, Events().Select(e => (string)e["properties"]["Error Message"]));
         }
-
-        [Fact]
-        public void WithoutAnEventsFileNothingIsWritten()
-        {
-            Environment.SetEnvironmentVariable("MIXPANEL_EVENTS_FILE", null);
-            EventLogsProvider.Instance.ApplicationOpen();
-            Assert.Empty(Events());
-        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 
 namespace Utilities.FileSystem
@@ -9,7 +8,7 @@ namespace Utilities.FileSystem
     public static class StreamHelper
     {
         /// <summary>
-        /// Unbuffered IO (FILE_FLAG_NO_BUFFERING); runtimes that don't accept it fall back to write-through alone.
+        /// Unbuffered IO (FILE_FLAG_NO_BUFFERING).
         /// </summary>
         private const FileOptions NoBuffering = (FileOptions)0x20000000;
 
@@ -17,7 +16,7 @@ namespace Utilities.FileSystem
         {
             var share = sourceIsWriteProtected ? FileShare.Read : FileShare.ReadWrite;
             var options = GetOptions(useAsyncIO, useCache) | (sequentialScan ? FileOptions.SequentialScan : FileOptions.None);
-            return Open(path, FileMode.Open, FileAccess.Read, share, bufferSize, options);
+            return new FileStream(path, FileMode.Open, FileAccess.Read, share, bufferSize, options);
         }
 
         /// <summary>
@@ -27,24 +26,12 @@ namespace Utilities.FileSystem
         public static FileStream GetOutputStream(string path, bool useAsyncIO, bool useCache, bool flushImmediately, int bufferSize, bool readWrite, bool openExisting)
         {
             var options = GetOptions(useAsyncIO, useCache) | (flushImmediately ? FileOptions.WriteThrough : FileOptions.None);
-            return Open(path, openExisting ? FileMode.Open : FileMode.Create, readWrite ? FileAccess.ReadWrite : FileAccess.Write, FileShare.Read, bufferSize, options);
+            return new FileStream(path, openExisting ? FileMode.Open : FileMode.Create, readWrite ? FileAccess.ReadWrite : FileAccess.Write, FileShare.Read, bufferSize, options);
         }
 
         private static FileOptions GetOptions(bool useAsyncIO, bool useCache)
         {
             return (useAsyncIO ? FileOptions.Asynchronous : FileOptions.None) | (useCache ? FileOptions.None : FileOptions.WriteThrough | NoBuffering);
-        }
-
-        private static FileStream Open(string path, FileMode mode, FileAccess access, FileShare share, int bufferSize, FileOptions options)
-        {
-            try
-            {
-                return new FileStream(path, mode, access, share, bufferSize, options);
-            }
-            catch (ArgumentOutOfRangeException) when ((options & NoBuffering) != 0)
-            {
-                return new FileStream(path, mode, access, share, bufferSize, options & ~NoBuffering);
-            }
         }
     }
 }
