@@ -227,8 +227,10 @@ namespace ExecutionLogic.Job
 		{
 			StartStopDurationMeasurement(false);
 			// The completion event is logged only once both verification and repair are marked
-			// finished; otherwise only the job status changes.
-			if (m_VerificationAndRepairInformation.VerificationFinished == true && m_VerificationAndRepairInformation.RepairFinished == true)
+			// finished, and only by the first job to see it (FinalState is still unset); otherwise
+			// only the job status changes. The verification job takes the same lock.
+			lock (m_VerificationAndRepairInformation)
+			if (m_VerificationAndRepairInformation.VerificationFinished == true && m_VerificationAndRepairInformation.RepairFinished == true && m_VerificationAndRepairInformation.FinalState == null)
 			{
 				m_VerificationAndRepairInformation.FinalState = status.ToString();
 				EventLogsProvider.Instance.VerificationAndRepairCompleted(m_VerificationAndRepairInformation);

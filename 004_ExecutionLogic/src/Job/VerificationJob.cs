@@ -78,12 +78,16 @@ namespace ExecutionLogic.Job
                 while (m_ResultQueue.Count > 0)
                     ResultQueue_ItemEnqueued(this);
 
-                VerificationAndRepairInformation.VerificationFinished = true;
                 Status = m_TokenSource.IsCancellationRequested ? JobStatus.CANCELED : m_AnyFailure ? JobStatus.COMPLETED_WITH_WARNINGS : JobStatus.SUCCEEDED;
-                if (VerificationAndRepairInformation.RepairFinished)
+                // Under the lock RepairJob takes, so that exactly one of them sends the event.
+                lock (VerificationAndRepairInformation)
                 {
-                    VerificationAndRepairInformation.FinalState = Status.ToString();
-                    EventLogsProvider.Instance.VerificationAndRepairCompleted(VerificationAndRepairInformation);
+                    VerificationAndRepairInformation.VerificationFinished = true;
+                    if (VerificationAndRepairInformation.RepairFinished && VerificationAndRepairInformation.FinalState == null)
+                    {
+                        VerificationAndRepairInformation.FinalState = Status.ToString();
+                        EventLogsProvider.Instance.VerificationAndRepairCompleted(VerificationAndRepairInformation);
+                    }
                 }
                 ExecutionEvent?.Invoke(this, new JobExecutionEventArgs());
             }
