@@ -9,11 +9,13 @@ namespace Tests
 {
     /// <summary>
     /// Keeps the user's settings as they were: takes the values under the project's registry key when a test
-    /// starts and puts them back when it ends.
+    /// starts and puts them back when it ends. The install identifier, once made, stays: the program keeps it for
+    /// good, and the analytics super properties read it only once per process.
     /// </summary>
     public class RegistrySnapshot : IDisposable
     {
         private const string KEY = @"Software\Hedge";
+        private const string INSTALL_IDENTIFIER = "MixPanelIdentifier";
         private readonly Dictionary<string, Tuple<object, RegistryValueKind>> m_Values = new Dictionary<string, Tuple<object, RegistryValueKind>>();
 
         public RegistrySnapshot()
@@ -38,7 +40,7 @@ namespace Tests
             using (var key = Registry.CurrentUser.CreateSubKey(KEY))
             {
                 foreach (var name in key.GetValueNames())
-                    if (!m_Values.ContainsKey(name))
+                    if (!m_Values.ContainsKey(name) && name != INSTALL_IDENTIFIER)
                         key.DeleteValue(name, false);
                 foreach (var value in m_Values)
                     key.SetValue(value.Key, value.Value.Item1, value.Value.Item2);
