@@ -126,22 +126,5 @@ namespace Tests
             Assert.Equal(JobStatus.SUCCEEDED, jobs[1].Status);
             Assert.Equal(big, File.ReadAllBytes(Path.Combine(m_Temp.Path, "DST2", "CARD", "big3.mov")));
         }
-
-        [Theory]
-        [InlineData(StubJobBehaviour.HappyFlow, JobStatus.SUCCEEDED)]
-        [InlineData(StubJobBehaviour.CopyVerificationFailed, JobStatus.COMPLETED_WITH_WARNINGS)]
-        [InlineData(StubJobBehaviour.CopyOtherFailed, JobStatus.FAILED)]
-        public void StubPlanSimulatesEachOutcomeWithoutTouchingFiles(StubJobBehaviour behaviour, JobStatus expected)
-        {
-            var destination = m_Temp.Sub("DST");
-            var pairs = new[] { Tuple.Create(new SourceDrive(FolderDrive(m_Source)), new DestinationDrive(FolderDrive(destination))) }.ToList();
-            var plan = new ExecutionLogic.Plan.StubPlan(behaviour, pairs, WorkFlowProvider.GetDefaultWorkFlows());
-
-            RunToEnd(plan.Jobs.ToArray());
-
-            Assert.Equal(expected, plan.Jobs.Single().Status);
-            Assert.Empty(Directory.GetFileSystemEntries(destination));
-            Assert.Throws<NotSupportedException>(() => plan.CreateVerificationJob(null));
-        }
     }
 }

@@ -17,7 +17,7 @@ namespace Utilities.Formatting
             var path = Path.Combine(folder, fileName);
             var name = Path.GetFileNameWithoutExtension(fileName);
             var extension = Path.GetExtension(fileName);
-            for (int number = 2; File.Exists(path) || Directory.Exists(path); number++)
+            for (int number = 2; FileSystem.FileFolderHelper.FileOrFolderExists(path); number++)
             {
                 path = Path.Combine(folder, string.Format("{0} ({1}){2}", name, number, extension));
             }
