@@ -71,14 +71,14 @@ namespace Tests
         }
 
         [Fact]
-        public void ARepeatedExceptionSenderOrMessageIsNotSent()
+        public void OnlyAnExactlyRepeatedExceptionIsNotSent()
         {
             EventLogsProvider.Instance.ExceptionOccured("Repeat", new Exception("first"));
+            EventLogsProvider.Instance.ExceptionOccured("Repeat", new Exception("first"));
             EventLogsProvider.Instance.ExceptionOccured("Repeat", new Exception("second"));
-            EventLogsProvider.Instance.ExceptionOccured("Other", new Exception("first"));
-            EventLogsProvider.Instance.ExceptionOccured("Other", new Exception("third"));
+            EventLogsProvider.Instance.ExceptionOccured("Other", new Exception("second"));
 
-            Assert.Equal(new[] { "first", "third" }, Events().Select(e => (string)e["properties"]["Error Message"]));
+            Assert.Equal(new[] { "first", "second", "second" }, Events().Select(e => (string)e["properties"]["Error Message"]));
         }
     }
 }

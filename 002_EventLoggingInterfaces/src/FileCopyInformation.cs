@@ -65,9 +65,8 @@ namespace EventLogging.Interfaces
                     {
                         all.Append(",");
                     }
-                    // Text is inserted without escaping, so a quote in an error message ends up in
-                    // the output as is.
-                    all.Append(string.Format("[{0},\"{1}\",\"{2}\",\"{3}\"]", item.Item1, item.Item2, item.Item3, item.Item4));
+                    // Backslashes and quotes in the error message are escaped to keep the JSON valid.
+                    all.Append(string.Format("[{0},\"{1}\",\"{2}\",\"{3}\"]", item.Item1, item.Item2, item.Item3, item.Item4?.Replace("\\", "\\\\").Replace("\"", "\\\"")));
                 }
                 all.Append("]");
                 // Returns an empty string rather than "[]" when the list is empty.

@@ -166,9 +166,9 @@ namespace EventLogging
 
         public void ExceptionOccured(string sender, Exception exception)
         {
-            // Sends only when both the sender and the message differ from the last sent exception.
-            // A repeat of either one alone is dropped.
-            if ((sender != m_LastExceptionSender) && (m_LastSentException != exception.Message))
+            // Sends unless both the sender and the message match the last sent exception, so only
+            // an exact repeat is dropped.
+            if ((sender != m_LastExceptionSender) || (m_LastSentException != exception.Message))
             {
                 m_LastExceptionSender = sender;
                 m_LastSentException = exception.Message;
