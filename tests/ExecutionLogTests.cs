@@ -91,11 +91,12 @@ namespace Tests
         public void FailedStaysFailedAndWarningsComeOnlyFromSuccess()
         {
             var failed = new ExecutionLog(m_Source, m_Destination, "CARD", "DST", HashTypeEnum.MD5);
-            failed.LogFileExecutionFailure(Src("a"), false, DateTime.Now, Dst("a"), 0, "", "", HashTypeEnum.MD5, CopyFileFailureReason.IOERROR, "disk gone");
-            failed.LogFileExecutionWarning(Src("b"), false, DateTime.Now, Dst("b"), 0, "", "", HashTypeEnum.MD5, CopyFileFailureReason.VERIFICATIONFAILED, "hash differs");
+            failed.LogFileExecutionFailure(Src("a"), false, DateTime.Now, Dst("{a}"), 0, "", "", HashTypeEnum.MD5, CopyFileFailureReason.IOERROR, "disk gone");
+            failed.LogFileExecutionWarning(Src("b"), false, DateTime.Now, Dst("{b}"), 0, "", "", HashTypeEnum.MD5, CopyFileFailureReason.VERIFICATIONFAILED, "hash differs");
             failed.LogSkipped(Src("c"), false, CopyFileFailureReason.ILLEGALCHARACTERS, "bad name");
             var text = FinishAndRead(failed);
             Assert.Contains("Status: Failed", text);
+            Assert.Contains("{b}", text);
             Assert.Contains("hash differs", text);
             Assert.DoesNotContain("Verification failed", text);
 
@@ -127,7 +128,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MissingDestinationThrowsAndMissingRootFallsBackToItsParentName()
+        public void MissingDestinationThrowsAndMissingRootFallsBackToItsParent()
         {
             Assert.Throws<DirectoryNotFoundException>(() => new ExecutionLog(m_Source, Path.Combine(m_Destination, "gone"), "CARD", "DST", HashTypeEnum.MD5));
 

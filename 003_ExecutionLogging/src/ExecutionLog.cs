@@ -75,7 +75,7 @@ namespace ExecutionLogging
             // throws.
             if (Directory.Exists(destinationDirInfo.FullName) == false)
             {
-                m_Logger.ErrorFormat(String.Format($"Destination directory does not exist! {destinationDirInfo.FullName}"));
+                m_Logger.Error($"Destination directory does not exist! {destinationDirInfo.FullName}");
                 throw new DirectoryNotFoundException("The provided destination does not exists!");
             }
             // This order decides the order in which Finish writes the reports.
@@ -169,7 +169,7 @@ namespace ExecutionLogging
             // FAILED is terminal. Warning and skip paths only move SUCCESS to WARNINGS and never
             // overwrite FAILED, so later calls cannot raise the status again.
             m_ProcessReport.Status = ReportStatus.FAILED; // This sets the final state of the process to failure, no matter what happens later.
-            m_Logger.WarnFormat(String.Format($"LogExecutionFailure File {destinationFileName} FileHash {fileHash} CopyHash {copyHash}"));
+            m_Logger.Warn($"LogExecutionFailure File {destinationFileName} FileHash {fileHash} CopyHash {copyHash}");
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace ExecutionLogging
             if (m_ProcessReport.Status == ReportStatus.SUCCESS) // If status was not already set to failure, but this file at least have one warning -> report warning status
                 m_ProcessReport.Status = ReportStatus.WARNINGS;
 
-            m_Logger.WarnFormat(String.Format($"LogExecutionWarning File {destinationFileName} FileHash {fileHash} CopyHash {copyHash}"));
+            m_Logger.Warn($"LogExecutionWarning File {destinationFileName} FileHash {fileHash} CopyHash {copyHash}");
         }
 
         /// <summary>

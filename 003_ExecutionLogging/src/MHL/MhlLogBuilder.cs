@@ -46,8 +46,10 @@ namespace ExecutionLogging.MHL
                     {
                         XmlUtils.Save<MediaHashList>(report2, FilenameFormatting.EnsureValidFileName(destinationDirectoryToWriteChecksumTo, fileName));
                     }
-                    catch (XmlException)
+                    catch (XmlException e)
                     {
+                        m_Logger.Error(string.Format("MHL could not be written: {0}", e.Message));
+                        fileName = string.Empty;
                     }
                 }
                 catch (System.IO.DirectoryNotFoundException)
@@ -56,8 +58,8 @@ namespace ExecutionLogging.MHL
                 }
             }
 
-            // Empty when writing to the destination is disabled or no destination folder could be
-            // found.
+            // Empty when writing to the destination is disabled, no destination folder could be
+            // found or the file could not be saved.
             return fileName;
         }
 
@@ -75,11 +77,10 @@ namespace ExecutionLogging.MHL
                 string parent = string.Empty;
                 try
                 {
-                    // Only the parent's name is joined to the drive root, so for
-                    // "E:\Shoot\Day1\Card" the candidate is "E:\Day1". When the folder is itself a
-                    // root, Parent is null, the exception is swallowed and parent stays empty, so
-                    // the root branch is used.
-                    parent = Path.Combine(root, destinationDirectoryToWriteChecksumTo.Parent.Name);
+                    // For "E:\Shoot\Day1\Card" the candidate is "E:\Shoot\Day1". When the folder is
+                    // itself a root, Parent is null, the exception is swallowed and parent stays
+                    // empty, so the root branch is used.
+                    parent = destinationDirectoryToWriteChecksumTo.Parent.FullName;
                 }
                 catch
                 {
@@ -114,7 +115,7 @@ namespace ExecutionLogging.MHL
             mediaHashList.HegdeDetails.Information = string.Empty;
 
             mediaHashList.Creator.Name = Environment.UserName;
-            mediaHashList.Creator.UserName = Environment.UserDomainName;
+            mediaHashList.Creator.UserName = Environment.UserName;
             mediaHashList.Creator.HostName = Environment.MachineName;
             mediaHashList.Creator.ApplicationFullVersionName = VersionInfo;
             mediaHashList.Creator.Started = report.Started;
