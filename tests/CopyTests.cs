@@ -66,6 +66,28 @@ namespace Tests
                 Assert.Single(Directory.GetFiles(copyRoot, "*.mhl"));
             }
             Assert.Equal(2, EventLines("File Copy Operation completed").Length);
+            Assert.Equal(jobs.Select(j => j.Identifier), jobs[0].Parent.Identifiers);
+            Assert.True(jobs[0].Parent.ElapsedTime > TimeSpan.Zero);
+
+            var settings = HedgeSettings.SettingProvider.Instance;
+            var io = settings.GetSetting("IOParameters");
+            io.SetValue(true, "FileLength");
+            io.SetValue(false, "WriteCache");
+            try
+            {
+                Copy(m_Temp.Sub("PRESET"));
+                Assert.Equal(File.ReadAllBytes(m_Source + "/CLIP/DAY1/A001.mov"), File.ReadAllBytes(Path.Combine(m_Temp.Path, "PRESET", "CARD", "CLIP", "DAY1", "A001.mov")));
+
+                settings.WriteFiles = settings.WriteFileAttributes = false;
+                Assert.Equal(JobStatus.SUCCEEDED, Copy(m_Temp.Sub("NOWRITE")).Single().Status);
+                Assert.False(File.Exists(Path.Combine(m_Temp.Path, "NOWRITE", "CARD", "abc.txt")));
+            }
+            finally
+            {
+                io.SetValue(false, "FileLength");
+                io.SetValue(true, "WriteCache");
+                settings.WriteFiles = settings.WriteFileAttributes = true;
+            }
         }
 
         [Fact]

@@ -123,7 +123,7 @@ namespace Tests
             speed.UpdateSpeed(TimeSpan.FromSeconds(2), 2 * MB);
             speed.UpdateSpeed(TimeSpan.FromSeconds(8), 14 * MB);
 
-            Assert.Equal(12 * MB / 6000 * 1000, speed.Currentspeed);
+            Assert.Equal(12 * MB * 1000 / 6000, speed.Currentspeed);
             Assert.Equal(TimeSpan.FromSeconds(3), speed.ExpectedTimeRemaining);
 
             speed.UpdateSpeed(TimeSpan.FromSeconds(9), 20 * MB);

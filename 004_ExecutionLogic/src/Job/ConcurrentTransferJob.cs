@@ -159,6 +159,7 @@ namespace ExecutionLogic.Job
                 // An MD5 hash is 16 bytes, which is the length Guid(byte[]) requires. The same
                 // source and destination pair always yields the same identifier.
                 var guid = GetUniqueIdentifier(source, dest);
+                Identifiers[index] = guid;
 
                 var destinationRootFolder = (Process.CopyLogic.GetDestinationRootFolder(SourceDrive, dest, (WorkFlowCopy)workFlows.First(wf => wf is WorkFlowCopy), allowNonStandardNames, false));
 
@@ -408,6 +409,7 @@ namespace ExecutionLogic.Job
             {
                 m_StopWatch.Stop();
                 m_UpdateElapsedTimer.Stop();
+                ElapsedTime = m_StopWatch.Elapsed;
             }
         }
 
@@ -418,6 +420,7 @@ namespace ExecutionLogic.Job
 
         private void M_UpdateElapsedTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            ElapsedTime = m_StopWatch.Elapsed;
             PropertiesUpdated = true;
         }
 

@@ -194,6 +194,8 @@ namespace ExecutionLogic.Logic
 
 				// WaitAll accepts at most 64 handles, which limits destinations and hash threads.
 				WaitHandle.WaitAll(m_WaitHandles);
+				foreach (var waitHandle in m_WaitHandles)
+					waitHandle.Dispose();
 			}
 		}
 
@@ -344,11 +346,11 @@ namespace ExecutionLogic.Logic
 							{
 								fileStream.Close();
 								fileStream.Dispose();
-								fileStream = StreamHelper.GetInputStream(process.FileInformation.FullName, m_SourceIsWriteProtected, false, m_FileCopyParameters.UseAsyncIORead, true, m_FileCopyParameters.BufferSize);
-								fileStream.Seek(bytesProcessed, System.IO.SeekOrigin.Begin);
-								bytesRead = fileStream.Read(m_ReadBuffer, 0, m_FileCopyParameters.BufferSize);
-								fileStream.Close();
-								fileStream.Dispose();
+								using (fileStream = StreamHelper.GetInputStream(process.FileInformation.FullName, m_SourceIsWriteProtected, false, m_FileCopyParameters.UseAsyncIORead, true, m_FileCopyParameters.BufferSize))
+								{
+									fileStream.Seek(bytesProcessed, System.IO.SeekOrigin.Begin);
+									bytesRead = fileStream.Read(m_ReadBuffer, 0, m_FileCopyParameters.BufferSize);
+								}
 							}
 							bytesProcessed += bytesRead;
 							m_TotalBytesRead += bytesRead;

@@ -121,6 +121,8 @@ namespace ExecutionLogic.Logic
                 // Blocks the caller until both threads end. With an empty queue nothing starts and
                 // the method returns at once.
                 WaitHandle.WaitAll(m_WaitHandles);
+                foreach (var waitHandle in m_WaitHandles)
+                    waitHandle.Dispose();
             }
         }
 
@@ -176,7 +178,8 @@ namespace ExecutionLogic.Logic
                     // Reset ProcessSynchronization properties
                     m_ProcessSynchronization.Process = null;
 
-                    if (m_ProcessQueue.Count > 0)
+                    // After a fatal error the failed file is still queued; it is not handed over again.
+                    if (m_ProcessQueue.Count > 0 && !m_FatalExceptionOrCanceled)
                         m_ProcessSynchronization.Process = m_ProcessQueue.Peek();
 
                     // Clear the results

@@ -226,14 +226,19 @@ namespace ExecutionLogic.Logic
                             fileStreamWrite.Close();
                             fileStreamWrite.Dispose();
                             // Without the write cache, the final and possibly shorter block is
-                            // written through a stream reopened with the cache on, appending at
-                            // the end.
+                            // written through a stream reopened with the cache on, right after
+                            // the bytes written so far (a preset length may lie beyond them).
                             fileStreamWrite = StreamHelper.GetOutputStream(destination, m_FileCopyParameters.UseAsyncIOWrite,
                                 true, m_FileCopyParameters.FlushImmediately, m_FileCopyParameters.BufferSize, m_FileCopyParameters.UseWriteHashing, true);
-                            fileStreamWrite.Seek(0, System.IO.SeekOrigin.End);
+                            fileStreamWrite.Seek(totalRead, System.IO.SeekOrigin.Begin);
                             totalRead = WriteDataBuffer(fileStreamWrite, totalRead, true, ref blockIndex);
                             fileStreamWrite.Close();
                             fileStreamWrite.Dispose();
+                        }
+                        else
+                        {
+                            // Without writing, the last block is still taken from the reader.
+                            totalRead = WriteDataBuffer(fileStreamWrite, totalRead, true, ref blockIndex);
                         }
 
                         if (m_FileCopyParameters.WriteFileAttributes)

@@ -108,7 +108,8 @@ namespace ExecutionLogic.Process
             bool flushImmediately = SettingProvider.Instance.GetSetting("IOParameters").GetValue<bool>("FlushImmediately");
             int bufferSize = SettingProvider.Instance.GetSetting("IOParameters").GetValue<int>("BufferSize");
             bool readHashing = SettingProvider.Instance.GetSetting("Hashing").GetValue<bool>("ReadHashing");
-            bool writeHashing = SettingProvider.Instance.GetSetting("Hashing").GetValue<bool>("WriteHashing");
+            // Write hashing reads back what was written, so it is off when files are not written.
+            bool writeHashing = SettingProvider.Instance.GetSetting("Hashing").GetValue<bool>("WriteHashing") && SettingProvider.Instance.WriteFiles;
             HashTypeEnum hashType = workflow.HashType;
             return new FileCopyParameters(producerConsumerThreshold, asyncMethods, asyncIORead, asyncIOWrite, readCache, writeCache, setLength, flushImmediately, bufferSize, readHashing, writeHashing, hashType, SettingProvider.Instance.WriteFiles, SettingProvider.Instance.WriteFileAttributes);
         }
@@ -211,12 +212,13 @@ namespace ExecutionLogic.Process
         {
             string destinationWithoutLastSlash = destination.Path;
 
-            // A "~" suggests a short 8.3 path. Expanding it keeps the comparison with
-            // destination.Path and the folder names in full long form.
+            // A "~" suggests a short 8.3 path. Expanding it keeps the comparison with the
+            // destination below and the folder names in full long form.
             if (destinationWithoutLastSlash.Contains("~"))
             {
                 destinationWithoutLastSlash = FileFolderHelper.GetLongPathName(destinationWithoutLastSlash);
             }
+            string expandedDestination = destinationWithoutLastSlash;
 
             string diskLabelOrDirectory = CharacterFormatting.ReplaceForbiddenFolderCharacters(source.CalculatedLabel);
 
@@ -262,7 +264,7 @@ namespace ExecutionLogic.Process
 
             // Nothing was appended, so the destination itself is used as it is and no " (n)"
             // increment is applied.
-            if (destinationWithoutLastSlash == destination.Path.TrimEnd('\\'))
+            if (destinationWithoutLastSlash == expandedDestination.TrimEnd('\\'))
             {
                 return destinationWithoutLastSlash;
             }

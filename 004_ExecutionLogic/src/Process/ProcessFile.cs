@@ -47,8 +47,8 @@ namespace ExecutionLogic.Process
 
             // Replace removes every occurrence of the root, not only a leading one. Only a
             // trailing backslash is trimmed from root, so the result keeps its leading separator,
-            // e.g. "\sub\a.txt".
-            RelativePath = file.Replace(root.TrimEnd('\\'), string.Empty);
+            // e.g. "\sub\a.txt". Both paths are compared in their long form.
+            RelativePath = FileFolderHelper.GetLongPathName(file).Replace(FileFolderHelper.GetLongPathName(root).TrimEnd('\\'), string.Empty);
             FileName = FileInformation.FileName;
         }
     }

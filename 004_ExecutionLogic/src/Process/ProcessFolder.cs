@@ -42,8 +42,8 @@ namespace ExecutionLogic.Process
             DirectoryInformation = new DirectoryInformation(fileInfo, security);
 
             // Both sides lose their trailing backslash, so the root folder itself maps to an empty
-            // relative path.
-            RelativePath = folder.TrimEnd('\\').Replace(root.TrimEnd('\\'), string.Empty);
+            // relative path. Both paths are compared in their long form.
+            RelativePath = FileFolderHelper.GetLongPathName(folder).TrimEnd('\\').Replace(FileFolderHelper.GetLongPathName(root).TrimEnd('\\'), string.Empty);
         }
     }
 }

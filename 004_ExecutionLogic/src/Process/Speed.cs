@@ -70,7 +70,7 @@ namespace ExecutionLogic.Process
 
             // Update the current speed
             if (milisecondsDifference > 0)
-                Currentspeed = (bytesDifference / milisecondsDifference) * 1000;
+                Currentspeed = bytesDifference * 1000 / milisecondsDifference;
 
             // Update the overall speed
             if (DataPoints.Last().Item1.TotalSeconds > 0)
