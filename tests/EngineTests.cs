@@ -145,6 +145,7 @@ namespace Tests
             using (var card = new LoopDrive(m_Temp.Path, "LATER"))
             {
                 WaitUntil(() => Listed(engine.Drives, card.MountPoint) != null, 15);
+                engine.ReloadDrives();
                 var drive = Listed(engine.Drives, card.MountPoint);
                 var free = drive.BytesAvailable;
 

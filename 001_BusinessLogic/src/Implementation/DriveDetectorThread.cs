@@ -84,18 +84,20 @@ namespace BusinessLogic.Implementation
             switch (eventObj.ClassPath.ClassName)
             {
                 case "__InstanceCreationEvent":
-                    // A failure reading or converting a property, or inside a handler, is
-                    // swallowed. DriveAdded is then not raised and nothing is logged.
+                    // A drive without a volume name gets an empty label. A failure reading or
+                    // converting a property, or inside a handler, is logged; DriveAdded is then
+                    // not raised.
                     try
                     {
                         LogProperties(targetInstance.Properties);
                         if (DriveAdded != null)
                         {
-                            DriveAdded(this, targetInstance.Properties["Name"].Value.ToString(), targetInstance.Properties["VolumeName"].Value.ToString(), (DriveType)Convert.ToInt32(targetInstance.Properties["DriveType"].Value), Convert.ToInt64(targetInstance.Properties["Size"].Value), Convert.ToInt64(targetInstance.Properties["FreeSpace"].Value));
+                            DriveAdded(this, targetInstance.Properties["Name"].Value.ToString(), Convert.ToString(targetInstance.Properties["VolumeName"].Value), (DriveType)Convert.ToInt32(targetInstance.Properties["DriveType"].Value), Convert.ToInt64(targetInstance.Properties["Size"].Value), Convert.ToInt64(targetInstance.Properties["FreeSpace"].Value));
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        m_Logger.Error($"Added drive could not be reported: {ex.Message}");
                     }
                     break;
 
@@ -117,7 +119,7 @@ namespace BusinessLogic.Implementation
             {
                 // Anything thrown inside DriveChanged lands in the catch below, so a handler
                 // failure is also reported as DriveRemoved.
-                DriveChanged?.Invoke(this, targetInstance.Properties["Name"].Value.ToString(), targetInstance.Properties["VolumeName"].Value.ToString(), (DriveType)Convert.ToInt32(targetInstance.Properties["DriveType"].Value), Convert.ToInt64(targetInstance.Properties["Size"].Value), Convert.ToInt64(targetInstance.Properties["FreeSpace"].Value));
+                DriveChanged?.Invoke(this, targetInstance.Properties["Name"].Value.ToString(), Convert.ToString(targetInstance.Properties["VolumeName"].Value), (DriveType)Convert.ToInt32(targetInstance.Properties["DriveType"].Value), Convert.ToInt64(targetInstance.Properties["Size"].Value), Convert.ToInt64(targetInstance.Properties["FreeSpace"].Value));
             }
             catch (Exception)
             {

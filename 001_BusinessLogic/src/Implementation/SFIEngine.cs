@@ -54,7 +54,9 @@ namespace BusinessLogic.Implementation
         {
             // Matching is by drive letter only, so a different volume inserted under a known
             // letter is treated as a property change, not a new drive.
-            Drive oldDrive = m_ConnectedPhysicalDrives.FirstOrDefault(drive => drive.DriveLetter == driveLetter);
+            Drive oldDrive;
+            lock (m_ConnectedPhysicalDrives)
+                oldDrive = m_ConnectedPhysicalDrives.FirstOrDefault(drive => drive.DriveLetter == driveLetter);
             if (oldDrive != null)
             {
                 // Network drives keep their first label and free space; only local drives are
@@ -98,7 +100,8 @@ namespace BusinessLogic.Implementation
                     m_Logger.Debug($"Drive {driveLetter} successful deleted from Destinations");
                 }
 
-                m_ConnectedPhysicalDrives.Remove(m_ConnectedPhysicalDrives.FirstOrDefault(drive => drive.DriveLetter == driveLetter));
+                lock (m_ConnectedPhysicalDrives)
+                    m_ConnectedPhysicalDrives.Remove(m_ConnectedPhysicalDrives.FirstOrDefault(drive => drive.DriveLetter == driveLetter));
             };
 
             if (System.Windows.Application.Current != null)
@@ -187,7 +190,8 @@ namespace BusinessLogic.Implementation
             {
                 addToList.Add(newDrive);
 
-                m_ConnectedPhysicalDrives.Add(newDrive);
+                lock (m_ConnectedPhysicalDrives)
+                    m_ConnectedPhysicalDrives.Add(newDrive);
             };
 
             if (System.Windows.Application.Current != null)
@@ -212,8 +216,10 @@ namespace BusinessLogic.Implementation
             {
                 System.Action reloadDrivesAction = () =>
                 {
-                    // m_ConnectedPhysicalDrives is not cleared here, so after a reload it can hold
-                    // the same letter more than once.
+                    // m_ConnectedPhysicalDrives is cleared too, so a change reaches the drive objects
+                    // listed after the reload.
+                    lock (m_ConnectedPhysicalDrives)
+                        m_ConnectedPhysicalDrives.Clear();
                     Drives.Clear();
                     Sources.Clear();
                     Destinations.Clear();
