@@ -174,7 +174,7 @@ namespace HedgeSettings.Setting
         {
             if (genericType == null)
             {
-                throw new ArgumentNullException("The provided type is null");
+                throw new ArgumentNullException(nameof(genericType), "The provided type is null");
             }
         }
 
