@@ -90,11 +90,11 @@ namespace EventLogging
                 fileCopyMessage.SourceModelName = sourceInfo.DiskModel;
                 fileCopyMessage.SourceProtocolName = sourceInfo.DiskInterface;
             }
-            var detinationInfo = HardDiskInformation.GetExtendedDriveInfo(new DriveInfo(copyInformation.DestinationPath).RootDirectory.Name, false);
-            if (detinationInfo != null)
+            var destinationInfo = HardDiskInformation.GetExtendedDriveInfo(new DriveInfo(copyInformation.DestinationPath).RootDirectory.Name, false);
+            if (destinationInfo != null)
             {
-                fileCopyMessage.DestinationModelName = detinationInfo.DiskModel;
-                fileCopyMessage.DestinationProtocolName = detinationInfo.DiskInterface;
+                fileCopyMessage.DestinationModelName = destinationInfo.DiskModel;
+                fileCopyMessage.DestinationProtocolName = destinationInfo.DiskInterface;
             }
             // These are ready-made JSON-like strings from FileCopyInformation; FailedFiles is an
             // empty string when nothing failed.

@@ -101,7 +101,7 @@ namespace ExecutionLogging
         /// <returns>The value returned by the text report builder.</returns>
         public string Finish(string destinationRootFolder)
         {
-            string mhlFile = string.Empty;
+            string reportFilename = string.Empty;
             // The lock is static, so every ExecutionLog instance in the process shares it. Only
             // one report set is written at a time, even across separate jobs.
             lock (m_Lock)
@@ -119,7 +119,7 @@ namespace ExecutionLogging
                     // Only the text builder's return value is kept and returned. The MHL builder's
                     // return value is discarded.
                     if (builder is TextLogBuilder)
-                        mhlFile = builder.WriteReport(m_ProcessReport, destinationRootFolder, HedgeSettings.SettingProvider.Instance.GetSetting("LogEnabled").GetValue<bool>());
+                        reportFilename = builder.WriteReport(m_ProcessReport, destinationRootFolder, HedgeSettings.SettingProvider.Instance.GetSetting("LogEnabled").GetValue<bool>());
                     else
                         builder.WriteReport(m_ProcessReport, destinationRootFolder, HedgeSettings.SettingProvider.Instance.GetSetting("LogEnabled").GetValue<bool>());
                 }
@@ -127,7 +127,7 @@ namespace ExecutionLogging
 
             }
 
-            return mhlFile;
+            return reportFilename;
         }
 
         /// <summary>

@@ -340,16 +340,16 @@ namespace HedgeSettings
             {
                 this.ValidateIsBoolen<T>();
 
-                var firtsRun = false;
+                var firstRun = false;
                 // Only the key's presence is checked, not the stored value. Deleting the key is
                 // the only way to get true again.
                 if (!RegistryKeyExists())
                 {
                     SpecificSettingBase.m_Logger.Debug("Initial run of application, creating registry key");
                     this.SetRegistryKeyValue<bool>(true);
-                    firtsRun = true;
+                    firstRun = true;
                 }
-                return (T)Convert.ChangeType(firtsRun, typeof(T));
+                return (T)Convert.ChangeType(firstRun, typeof(T));
             }
 
             /// <summary>

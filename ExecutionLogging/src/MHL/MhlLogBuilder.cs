@@ -33,7 +33,7 @@ namespace ExecutionLogging.MHL
                     // This runs before the file name is built, so when no usable folder exists the
                     // DirectoryNotFoundException skips the rest and an empty name is returned.
                     var destinationDirectoryToWriteChecksumToAndSetAccessControl = SetExistingTargetDirectoryAndSetAccessControl(finaldestinationRootFolder);
-                    var report2 = BuildXmlReport(report, finaldestinationRootFolder);
+                    var mediaHashList = BuildXmlReport(report, finaldestinationRootFolder);
                     fileName = BuildFileName("Hedge Media Hash List - ", ".mhl");
 
                     var destinationDirectoryToWriteChecksumTo = destinationDirectoryToWriteChecksumToAndSetAccessControl.FullName;
@@ -44,7 +44,7 @@ namespace ExecutionLogging.MHL
 
                     try
                     {
-                        XmlUtils.Save<MediaHashList>(report2, FilenameFormatting.EnsureValidFileName(destinationDirectoryToWriteChecksumTo, fileName));
+                        XmlUtils.Save<MediaHashList>(mediaHashList, FilenameFormatting.EnsureValidFileName(destinationDirectoryToWriteChecksumTo, fileName));
                     }
                     catch (XmlException e)
                     {

@@ -210,7 +210,7 @@ namespace ExecutionLogging.TXT
 
         private string GetFatalError(IList<ProcessedFile> processedFiles, IList<ProcessedFile> processedHiddenFiles)
         {
-            List<ProcessedFile> filesContainingErrore = new List<ProcessedFile>();
+            List<ProcessedFile> filesContainingError = new List<ProcessedFile>();
             ProcessedFile regularFile = null;
             if (processedFiles.Count > 0)
             {
@@ -219,7 +219,7 @@ namespace ExecutionLogging.TXT
 
             if (regularFile != null)
             {
-                filesContainingErrore.Add(regularFile);
+                filesContainingError.Add(regularFile);
             }
 
             ProcessedFile hiddenFile = null;
@@ -230,10 +230,10 @@ namespace ExecutionLogging.TXT
 
             if (hiddenFile != null)
             {
-                filesContainingErrore.Add(hiddenFile);
+                filesContainingError.Add(hiddenFile);
             }
 
-            ProcessedFile latestFailure = filesContainingErrore.OrderBy(file => file.ProcessDate).LastOrDefault();
+            ProcessedFile latestFailure = filesContainingError.OrderBy(file => file.ProcessDate).LastOrDefault();
             if (latestFailure == null || latestFailure.ErrorMessage == null)
             {
                 return string.Empty;

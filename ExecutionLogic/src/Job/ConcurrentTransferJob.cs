@@ -426,8 +426,8 @@ namespace ExecutionLogic.Job
 
         public static Guid GetUniqueIdentifier(SourceDrive source, DestinationDrive destination)
         {
-            var sha = VerificationLogic.GetHashAlgoritm(HashTypeEnum.MD5);
-            var hash = sha.ComputeHash(Encoding.Default.GetBytes($@"{source.Path}{source.Identifier}{destination.Path}{destination.Identifier}"));
+            var md5 = VerificationLogic.GetHashAlgoritm(HashTypeEnum.MD5);
+            var hash = md5.ComputeHash(Encoding.Default.GetBytes($@"{source.Path}{source.Identifier}{destination.Path}{destination.Identifier}"));
 
             var guid = new Guid(hash);
 

@@ -101,14 +101,14 @@ namespace ExecutionLogic.Process
                     // hash thread stored (empty by default).
                     if (processWithResults[1] as HashProcessFailure != null)
                     {
-                        var hasFailure = processWithResults[1] as HashProcessFailure;
+                        var hashFailure = processWithResults[1] as HashProcessFailure;
 
-                        res = new VerificationResultFailure(VerificationFailureReason.VERIFICATIONFAILED, hasFailure.Message)
+                        res = new VerificationResultFailure(VerificationFailureReason.VERIFICATIONFAILED, hashFailure.Message)
                         {
                             Source = fileResult.Target,
                             Extension = fileResult.Extension,
                             BytesProcessed = fileResult.BytesProcessed,
-                            Hash = hasFailure.Hash
+                            Hash = hashFailure.Hash
                         };
                     }
                     else

@@ -49,7 +49,7 @@ namespace HedgeSettings.Setting
             throw new NotSupportedException(string.Format("This setting does not support ReleaseTypeEnum: {0}", m_ReleaseType));
         }
 
-        public override void SetValue<T>(T beta)
+        public override void SetValue<T>(T newValue)
         {
             throw new NotImplementedException("This type can only be set hard coded");
         }
