@@ -301,8 +301,8 @@ namespace BusinessLogic.Implementation
             if (transferJob.Status == JobStatus.SUCCEEDED)
             {
                 // ReSharper disable once PossibleNullReferenceException
-                ((IJob) m_ActivePlans.First(plan => plan.Jobs.Any(job => job.Identifier == transferJob.Identifier))
-                        .CreateVerificationJob(transferJob)).ExecutionEvent 
+                m_ActivePlans.First(plan => plan.Jobs.Any(job => job.Identifier == transferJob.Identifier))
+                        .CreateVerificationJob(transferJob).ExecutionEvent 
                     += Job_ExecutionEvent;
             }
         }
@@ -313,8 +313,8 @@ namespace BusinessLogic.Implementation
         protected override void CreateAndAddRepairJob(IVerificationJob verificationJob, IProcessResult verificationResult)
         {
             // ReSharper disable once PossibleNullReferenceException
-            ((IJob) m_ActivePlans.First(plan => plan.Jobs.Any(job => job.Identifier == verificationJob.Identifier))
-                .CreateRepairJob(verificationJob, verificationResult)).ExecutionEvent 
+            m_ActivePlans.First(plan => plan.Jobs.Any(job => job.Identifier == verificationJob.Identifier))
+                .CreateRepairJob(verificationJob, verificationResult).ExecutionEvent 
             += Job_ExecutionEvent;
         }
 

@@ -429,9 +429,7 @@ namespace ExecutionLogic.Job
             var md5 = VerificationLogic.GetHashAlgoritm(HashTypeEnum.MD5);
             var hash = md5.ComputeHash(Encoding.Default.GetBytes($@"{source.Path}{source.Identifier}{destination.Path}{destination.Identifier}"));
 
-            var guid = new Guid(hash);
-
-            return guid;
+            return new Guid(hash);
         }
     }
 }

@@ -128,7 +128,7 @@ namespace ExecutionLogic.Logic
                     var procFile = (process as ProcessFile);
                     string relativeDest = string.Format("{0}{1}", m_DestinationRoot, procFile.RelativePath);
                     m_ProcessSynchronization.ThreadProcessResults[Index] = WriteSingleFile(
-                        ((ProcessFile)process).FileInformation, relativeDest);
+                        procFile.FileInformation, relativeDest);
                 }
                 else if (process is ProcessInvalidFile)
                 {

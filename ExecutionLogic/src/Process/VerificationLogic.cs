@@ -114,7 +114,7 @@ namespace ExecutionLogic.Process
                     else
                         res = new VerificationResultSucces()
                         {
-                            Source = (processWithResults[0] as FileProcessSucces).Target,
+                            Source = fileResult.Target,
                             Hash = (processWithResults[1] as HashProcessSucces).Hash
                         };
                 } 
