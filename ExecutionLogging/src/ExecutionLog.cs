@@ -264,8 +264,7 @@ namespace ExecutionLogging
 
         /// <summary>
         /// An already existing file is recorded with its source size only. The date is
-        /// DateTime.MinValue, the hashes are empty and the hash type is the enum's zero value,
-        /// which marks these as unknown.
+        /// DateTime.MinValue, the hashes are empty and the hash type is UNKNOWN.
         /// </summary>
         public void LogSkippedExisting(string sourceFileName, bool hidden, string destinationFileName, long sourceFileSize)
         {
@@ -280,7 +279,7 @@ namespace ExecutionLogging
                     DateTime.MinValue, // can't provide the date properly at this time
                     string.Empty,
                     string.Empty,
-                    0
+                    HashTypeEnum.UNKNOWN
                 ));
             else
                 m_ProcessReport.SkippedFiles.Add(new ProcessedFile
@@ -291,7 +290,7 @@ namespace ExecutionLogging
                     DateTime.MinValue, // can't provide the date properly at this time
                     string.Empty,
                     string.Empty,
-                    0
+                    HashTypeEnum.UNKNOWN
                 ));
         }
 
