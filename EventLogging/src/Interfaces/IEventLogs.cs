@@ -35,8 +35,8 @@ namespace EventLogging.Interfaces
         void CancelFileCopy();
 
         /// <summary>
-        /// Reports an exception. Calls that repeat the previous sender or message are suppressed by
-        /// the implementation.
+        /// Reports an exception. Calls that repeat both the previous sender and message are
+        /// suppressed by the implementation.
         /// </summary>
         void ExceptionOccured(string sender, Exception exception);
     }

@@ -200,8 +200,8 @@ namespace ExecutionLogic.Job
                 while (m_Indexing)
                     Thread.Sleep(10);
 
-                // Only an indexed job (Enumerated) or a queued job (InQueue) runs. A job cancelled
-                // during indexing is skipped.
+                // Only an indexed job (WAITING_TO_START) or a queued job (ADDED_TO_THREADPOOL) runs.
+                // A job cancelled during indexing is skipped.
                 if (Status == JobStatus.WAITING_TO_START || Status == JobStatus.ADDED_TO_THREADPOOL)
                 {
                     m_Logger.Debug(
@@ -333,8 +333,8 @@ namespace ExecutionLogic.Job
 
                 m_Speed = new Process.Speed(TotalBytesToProcess);
 
-                // InQueue is kept if AddToThreadPool ran during indexing, because Execute accepts
-                // either state.
+                // ADDED_TO_THREADPOOL is kept if AddToThreadPool ran during indexing, because
+                // Execute accepts either state.
                 if (Status != JobStatus.ADDED_TO_THREADPOOL)
                     Status = JobStatus.WAITING_TO_START;
             }
@@ -354,7 +354,7 @@ namespace ExecutionLogic.Job
 
         private void UpdateCurrentFileAndValidationProgress(string fileName)
         {
-            // The first reported file moves a queued job to Copying; other states are left as they
+            // The first reported file moves a queued job to BUSY; other states are left as they
             // are.
             if (Status == JobStatus.ADDED_TO_THREADPOOL)
                 Status = JobStatus.BUSY;

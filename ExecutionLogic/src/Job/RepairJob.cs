@@ -128,12 +128,12 @@ namespace ExecutionLogic.Job
 
 		/// <summary>
 		/// Resumes executing the state of the Repair Job.
-		/// Does nothing if the state == Executing.
+		/// Does nothing if the state == BUSY.
 		/// </summary>
 		/// <param name="stateInfo"> variable that's used by the threadpool, not used but necessary </param>
 		public void Execute(object stateInfo)
 		{
-			// The lock and the Executing check keep two thread-pool calls from running the same
+			// The lock and the BUSY check keep two thread-pool calls from running the same
 			// queue at the same time.
 			lock (m_Lock)
 			{
@@ -174,7 +174,7 @@ namespace ExecutionLogic.Job
 			m_ResultQueue.ItemEnqueued += ResultQueue_ItemEnqueued;
 
 			// The queue is empty when no connected drive held the file; no processor is started
-			// then and the job ends as FinishedWithFailure below. The processor empties the queue,
+			// then and the job ends as FAILED below. The processor empties the queue,
 			// so whether it held a source is taken before it runs.
 			bool sourceFound = m_ProcessQueue.Count() > 0;
 			if (m_ProcessQueue.Count() > 0)
@@ -200,7 +200,7 @@ namespace ExecutionLogic.Job
 			if (m_TokenSource.IsCancellationRequested)
 			{
 				// A pause also cancels the token, so a paused job must not be finished here; it
-				// stays Paused and Execute can resume it later.
+				// stays PAUSED and Execute can resume it later.
 				if (Status != JobStatus.PAUSED)
 				{
 					FinishrepairJob(JobStatus.CANCELED);

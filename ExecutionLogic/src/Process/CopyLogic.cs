@@ -739,8 +739,8 @@ namespace ExecutionLogic.Process
 
         /// <summary>
         /// Maps the innermost exception to a failure reason, and sets message and errorNumber for
-        /// display. onSource picks NotFound over TargetMissing when a file is missing. A null
-        /// exception gives InternalError with an empty message and -1.
+        /// display. onSource picks FILENOTFOUND over DEVICENOTREADY when a file is missing. A null
+        /// exception gives OTHER with an empty message and -1.
         /// </summary>
         public static CopyFileFailureReason GetFailureReasonByException(Exception exceptionTree, bool onSource, out string message, out int errorNumber)
         {
@@ -804,7 +804,7 @@ namespace ExecutionLogic.Process
 
                 // Code 2 is treated as a missing file only when the message also says so.
                 // Otherwise it falls through to the drive code list below, which turns it into
-                // TargetMissing even on the source.
+                // DEVICENOTREADY even on the source.
                 if (nativeOSerrorCode == 2 && foundException.Message.StartsWith("Could not find file"))
                 {
                     if (onSource)
@@ -820,7 +820,7 @@ namespace ExecutionLogic.Process
                     return CopyFileFailureReason.CORRUPTED;
                 }
 
-                // Codes in this list are all reported as TargetMissing, whichever side failed.
+                // Codes in this list are all reported as DEVICENOTREADY, whichever side failed.
                 int[] driveErrorCodes = new int[] { 0x00000002, 0x00000003, 0x00000015, 0x00000022, 0x000003ee, 0x00000035, 0x00000040, 0x00000037, 0x0000045d };
 
                 if (driveErrorCodes.Contains(nativeOSerrorCode))

@@ -24,7 +24,7 @@ namespace ExecutionLogic.Process
 
         /// <summary>
         /// Maps the workflow hash type to a fresh HashAlgorithm instance; the caller owns and must
-        /// dispose it. None throws, and any value not listed falls back to MD5.
+        /// dispose it. UNKNOWN throws, and any value not listed falls back to MD5.
         /// </summary>
         public static HashAlgorithm GetHashAlgoritm(HashTypeEnum hashType)
         {
@@ -97,8 +97,8 @@ namespace ExecutionLogic.Process
                     // was ruled out above.
                     var fileResult = processWithResults[0] as FileProcessSucces;
 
-                    // A hash failure is reported as FileFailure, keeping whatever partial hash the
-                    // hash thread stored (empty by default).
+                    // A hash failure is reported as VERIFICATIONFAILED, keeping whatever partial
+                    // hash the hash thread stored (empty by default).
                     if (processWithResults[1] as HashProcessFailure != null)
                     {
                         var hashFailure = processWithResults[1] as HashProcessFailure;
@@ -125,7 +125,7 @@ namespace ExecutionLogic.Process
 
         /// <summary>
         /// Classifies by the innermost exception only, so wrappers such as AggregateException do
-        /// not hide the real cause. Null gives Unknown with an empty message.
+        /// not hide the real cause. Null gives OTHER with an empty message.
         /// </summary>
         public static VerificationFailureReason GetFailureReasonByException(Exception exceptionTree, out string message)
         {
