@@ -338,7 +338,7 @@ namespace HedgeSettings
         {
             public override T GetValue<T>()
             {
-                this.ValidateIsBoolen<T>();
+                this.ValidateIsBoolean<T>();
 
                 var firstRun = false;
                 // Only the key's presence is checked, not the stored value. Deleting the key is
@@ -561,7 +561,7 @@ namespace HedgeSettings
         {
             public override T GetValue<T>()
             {
-                this.ValidateIsBoolen<T>();
+                this.ValidateIsBoolean<T>();
                 return this.GetRegistryValue<T>((T)Convert.ChangeType(false, typeof(T)));
             }
 
@@ -890,7 +890,7 @@ namespace HedgeSettings
         {
             public override T GetValue<T>()
             {
-                this.ValidateIsBoolen<T>();
+                this.ValidateIsBoolean<T>();
                 return this.GetRegistryValue<T>((T)Convert.ChangeType(false, typeof(T)));
             }
 

@@ -177,7 +177,7 @@ namespace ExecutionLogic.Job
 			// then and the job ends as FAILED below. The processor empties the queue,
 			// so whether it held a source is taken before it runs.
 			bool sourceFound = m_ProcessQueue.Count() > 0;
-			if (m_ProcessQueue.Count() > 0)
+			if (sourceFound)
 			{
 				IProgress<string> progressFilename = new Progress<string>();
 				IProgress<long> progressPosition = new Progress<long>();
@@ -203,7 +203,7 @@ namespace ExecutionLogic.Job
 				// stays PAUSED and Execute can resume it later.
 				if (Status != JobStatus.PAUSED)
 				{
-					FinishrepairJob(JobStatus.CANCELED);
+					FinishRepairJob(JobStatus.CANCELED);
 					m_Logger.Debug($"Canceled executing Repair {Identifier} after {m_StopWatch.Elapsed.ToFormattedString()}, Status is {Status} (total size was {m_TotalBytesToProcess.FormatAsExplorerFileSize()})");
 				}
 			}
@@ -211,19 +211,19 @@ namespace ExecutionLogic.Job
 			{
 				if (!sourceFound)
 				{
-					FinishrepairJob(JobStatus.FAILED);
+					FinishRepairJob(JobStatus.FAILED);
 					m_Logger.Debug($"Finished executing Repair {Identifier} in {m_StopWatch.Elapsed.ToFormattedString()}, Status is {Status} (no source to repair from found)");
 					return;
 				}
 				else
 				{
-					FinishrepairJob(JobStatus.SUCCEEDED);
+					FinishRepairJob(JobStatus.SUCCEEDED);
 					m_Logger.Debug($"Finished executing Repair {Identifier} in {m_StopWatch.Elapsed.ToFormattedString()}, Status is {Status} (total size was {m_TotalBytesToProcess.FormatAsExplorerFileSize()})");
 				}
 			}
 		}
 
-		private void FinishrepairJob(JobStatus status)
+		private void FinishRepairJob(JobStatus status)
 		{
 			StartStopDurationMeasurement(false);
 			// The completion event is logged only once both verification and repair are marked

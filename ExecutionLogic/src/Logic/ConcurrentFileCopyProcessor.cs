@@ -210,7 +210,7 @@ namespace ExecutionLogic.Logic
 				m_WriteCancelTokenSources[index].Cancel();
 			}
 
-			if (m_WriteCancelTokenSources.ToList().All(tpcts => tpcts.IsCancellationRequested))
+			if (m_WriteCancelTokenSources.ToList().All(tokenSource => tokenSource.IsCancellationRequested))
 			{
 				m_ReadCancelTokenSource.Cancel();
 			}

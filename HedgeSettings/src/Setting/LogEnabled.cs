@@ -10,7 +10,7 @@ namespace HedgeSettings.Setting
     {
         public override T GetValue<T>()
         {
-            ValidateIsBoolen<T>();
+            ValidateIsBoolean<T>();
             return GetRegistryValue<T>((T)Convert.ChangeType(true, typeof(T)));
         }
 

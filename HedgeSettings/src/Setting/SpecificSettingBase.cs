@@ -124,10 +124,10 @@ namespace HedgeSettings.Setting
         protected void ValidateIsBoolean<T>(T genericType)
         {
             ValidateNotNull<T>(genericType);
-            ValidateIsBoolen<T>();
+            ValidateIsBoolean<T>();
         }
 
-        protected void ValidateIsBoolen<T>()
+        protected void ValidateIsBoolean<T>()
         {
             if (!typeof(T).Equals(typeof(bool)))
             {
