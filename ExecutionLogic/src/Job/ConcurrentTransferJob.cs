@@ -60,7 +60,7 @@ namespace ExecutionLogic.Job
         public SourceDrive SourceDrive { get; private set; }
         public long CurrentSpeed => m_Speed?.Currentspeed ?? 0;
         public TimeSpan ElapsedTime { get; private set; }
-        public TimeSpan ExpectedTimeRemaining => m_Speed?.ExpectedTimeRemaining ?? new TimeSpan(0);
+        public TimeSpan ExpectedTimeRemaining => m_Speed?.ExpectedTimeRemaining ?? TimeSpan.Zero;
 
         public long CurrentBytesProcessed { get; private set; }
 

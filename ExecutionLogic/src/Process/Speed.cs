@@ -35,7 +35,7 @@ namespace ExecutionLogic.Process
             DataPoints = new List<Tuple<TimeSpan, long>>();
 
             // Start values
-            DataPoints.Add(new Tuple<TimeSpan, long>(new TimeSpan(0), 0));
+            DataPoints.Add(new Tuple<TimeSpan, long>(TimeSpan.Zero, 0));
 
             m_IndexOfRollingInterval = 0;
         }
@@ -82,7 +82,7 @@ namespace ExecutionLogic.Process
 
             // No time remaining once all bytes are processed
             if (DataPoints.Last().Item2 == m_TotalBytesToProcess)
-                ExpectedTimeRemaining = TimeSpan.FromSeconds(0);
+                ExpectedTimeRemaining = TimeSpan.Zero;
         }
 
         /// <summary>
